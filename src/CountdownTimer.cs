@@ -265,15 +265,20 @@ public class CountdownTimer {
 
     void AttachKeys() {
         // KeyPreview lets the form see Space, R and Esc before the focused control does. Setting
-        // Handled keeps Space from also clicking a focused button.
+        // Handled on the key-down and the key-up keeps Space from also clicking a focused button.
         form.KeyPreview = true;
         form.KeyDown += Form_KeyDown;
+        form.KeyUp += Form_KeyUp;
     }
 
     void Form_KeyDown(object sender, KeyEventArgs e) {
         if (e.KeyCode == Keys.Space)  { Toggle(); e.Handled = true; return; }
         if (e.KeyCode == Keys.R)      { Reset(); e.Handled = true; return; }
         if (e.KeyCode == Keys.Escape) { form.Close(); }
+    }
+
+    void Form_KeyUp(object sender, KeyEventArgs e) {
+        if (e.KeyCode == Keys.Space) e.Handled = true;
     }
 
     void InitTimer() {
@@ -298,6 +303,7 @@ public class CountdownTimer {
             timer.Stop();
             ShowTime(); ShowBar();
             UpdateStatus("⏰ 时间到！", SUCCESS);
+            startBtn.Text = "RUN"; startBtn.BackColor = OCEAN_TEAL;
             Flash();
             return;
         }
@@ -396,7 +402,7 @@ public class CountdownTimer {
             startBtn.Text = "STOP"; startBtn.BackColor = WARN;
         } else if (running) {
             running = false; paused = true;
-            timer.Stop();
+            timer.Stop(); ShowTime(); ShowBar();
             UpdateStatus("已暂停", WARN);
             startBtn.Text = "RUN"; startBtn.BackColor = OCEAN_TEAL;
         } else {
