@@ -89,13 +89,13 @@ public class CountdownTimer {
         settingsPanel.BackColor = Color.FromArgb(8, 18, 36);
         settingsPanel.Visible = false;
 
-        var earlyLabel = new Label();
-        earlyLabel.Text = "分";
-        earlyLabel.Font = new Font("Microsoft YaHei UI", 8, FontStyle.Bold);
-        earlyLabel.ForeColor = TEXT;
-        earlyLabel.Location = new Point(14, 4);
-        earlyLabel.AutoSize = true;
-        settingsPanel.Controls.Add(earlyLabel);
+        var minLabel = new Label();
+        minLabel.Text = "分";
+        minLabel.Font = new Font("Microsoft YaHei UI", 8, FontStyle.Bold);
+        minLabel.ForeColor = TEXT;
+        minLabel.Location = new Point(14, 4);
+        minLabel.AutoSize = true;
+        settingsPanel.Controls.Add(minLabel);
 
         minBox = new TextBox();
         minBox.Bounds = new Rectangle(38, 3, 46, 18);
@@ -367,8 +367,8 @@ public class CountdownTimer {
         // Opening the panel pushes the rows below it down by 20 px. The time card moves from y 40
         // to y 60, and the bottom row then ends at y 232, which still fits inside the 235 px
         // window.
-        int extra = settingsPanel.Visible ? settingsPanel.Bottom + 4 : TITLE_H + PAD + 2;
-        timeCard.Top = extra;
+        int cardY = settingsPanel.Visible ? settingsPanel.Bottom + 4 : TITLE_H + PAD + 2;
+        timeCard.Top = cardY;
         btnRow.Top = timeCard.Bottom + 10;
         botRow.Top = btnRow.Bottom + 10;
     }
