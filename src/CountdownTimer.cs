@@ -291,8 +291,7 @@ public class CountdownTimer {
         // Elapsed time is measured from the wall clock instead of counting ticks, because a
         // WinForms timer tick can arrive late or be skipped while the UI thread is busy. A tick
         // that comes 130 ms after the last one takes 0.13 s off, not 0.1 s.
-        double dt = (DateTime.Now - lastTick).TotalSeconds;
-        remaining -= dt;
+        remaining -= (DateTime.Now - lastTick).TotalSeconds;
         // lastTick has to move forward on every tick, or the next tick would subtract the same
         // interval a second time.
         lastTick = DateTime.Now;
@@ -321,8 +320,7 @@ public class CountdownTimer {
         timeLabel.Text = FmtTime(remaining);
         // Orange only appears while the timer is running, so a paused timer with 10 s left still
         // shows normal text.
-        var c = done ? SUCCESS : (running && remaining <= 10 ? WARN : TEXT);
-        timeLabel.ForeColor = c;
+        timeLabel.ForeColor = done ? SUCCESS : (running && remaining <= 10 ? WARN : TEXT);
     }
 
     void ShowBar() {
